@@ -1353,9 +1353,10 @@ namespace FTD2XX_NET
         public enum FT4222_CONTROLLER_STATUS : byte
         {
             /// <summary>
-            /// Bits 0x01 and 0x80 have no member, so test flags individually with &amp; rather than
+            /// Bit 0x80 has no member, so test flags individually with &amp; rather than
             /// comparing the whole byte.
             /// </summary>
+            I2CM_CONTROLLER_BUSY = 0x01, // I2C master controller is busy
             I2CM_ERROR = 0x02, //Composite error flag, it suggests one or more error conditions have been detected
             I2CM_ADDRESS_NACK = 0x04, // I2C master got NACK for address
             I2CM_DATA_NACK = 0x08, //I2C master got NACK for data

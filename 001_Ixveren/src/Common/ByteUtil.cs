@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Ixveren.Common
 {
-    public class ByteUtil
+    public static class ByteUtil
     {
         public static int HexToInt(string pHexString)
         {
@@ -125,7 +125,7 @@ namespace Ixveren.Common
         /// </summary>
         /// <param name="bytes">byte array to convert to hex</param>
         /// <returns></returns>
-        public static string ByteArrayToHex(byte[] bytes)
+        public static string ByteArrayToHex(this byte[] bytes)
         {
             // A null input gives null, not an empty string.
             string ret = null;
@@ -295,7 +295,7 @@ namespace Ixveren.Common
         /// <param name="byteOffset">index of the source byte array element to start the slice</param>
         /// <param name="byteLength">length of the slice (bytes)</param>
         /// <returns></returns>
-        public static byte[] ByteArraySlice(byte[] src, int? byteOffset = null, int? byteLength = null)
+        public static byte[] ByteArraySlice(this byte[] src, int? byteOffset = null, int? byteLength = null)
         {
             byte[] retval = null;
             if (src != null)

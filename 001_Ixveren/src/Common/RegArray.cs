@@ -20,7 +20,7 @@ namespace Ixveren.Common {
 
         public int RegisterCount { get; private set; }
 
-        public RegArray(int bytesPerRegister, byte[] data) {
+        public RegArray(int bytesPerRegister, params byte[] data) {
             BytesPerRegister = bytesPerRegister;
             Data = data;
             // Rounds up: 5 bytes at 2 bytes per register gives 1 + 4/2 = 3 registers. An empty

@@ -24,7 +24,7 @@ namespace Ixveren.Common
 
     public static class StringEnum
     {
-        public static string GetStringValue(Enum value)
+        public static string GetStringValue(this Enum value)
         {
             string output = null;
             // Finds the field by name, so a combined flags value or a value with no named field

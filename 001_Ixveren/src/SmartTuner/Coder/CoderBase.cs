@@ -204,10 +204,9 @@ namespace Ixveren.SmartTuner.Coder
         public virtual async Task<bool> AckPoll(CommTarget commTarget, ISlot slot, I2CAddr device, int msTimeout)
         {
             return await Polling.PollUntil(
-                async t => Ixveren.SmartTuner.Optic.RegArray.ERROR != await Read(commTarget, slot, device, null, 0, 1, silentFail: true),
+                async t => RegArray.ERROR != await Read(commTarget, slot, device, null, 0, 1, silentFail: true),
                 msTimeout,
-                pollInterval: 50,
-                silentFail: true);
+                msPollInterval: 50);
         }
 
         protected virtual void OnDetach()

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;   // Requires .Net 4.0
 
+using Ixveren.Common;
 using Ixveren.SmartTuner.Optic;
 
 namespace Ixveren.SmartTuner.Coder

@@ -123,7 +123,7 @@ namespace Ixveren.SmartTuner.Coder
 							// the expander is present before the EEPROM is read.
 							if (ft4222.I2CMaster_Write((ushort)GPIO_DEVICE.ProperAddress, new byte[1], 1, ref bytesTransferred) == FT4222.FT4222_STATUS.FT4222_OK &&
 								ft4222.I2CMaster_GetStatus(ref status) == FT4222.FT4222_STATUS.FT4222_OK &&
-								!status.HasFlag(FT4222.FT4222_CONTROLLER_STATUS.ERR_ADDRESS_NACK))
+								!status.HasFlag(FT4222.FT4222_CONTROLLER_STATUS.I2CM_ADDRESS_NACK))
 							{
 								var eepromdata = await Read(CommTarget.BOARD, null, EEPROM_DEVICE, EEPROM_SERIAL_ADDR, EEPROM_SERIAL_LEN, 1);
 								// The board serial number is taken from part of the EEPROM block:
@@ -406,16 +406,16 @@ namespace Ixveren.SmartTuner.Coder
 			{
 				// The first pass never yields because status starts at zero; later passes yield
 				// while the controller reports busy.
-				if (status.HasFlag(FT4222.FT4222_CONTROLLER_STATUS.BUSY))
+				if (status.HasFlag(FT4222.FT4222_CONTROLLER_STATUS.I2CM_BUS_BUSY))
 					await Task.Yield();
 				FT4222Call(ft4222.I2CMaster_GetStatus(ref status), s => "Error while checking I2C status: " + s);
 				// CONTROLLER_BUSY is folded into BUSY so the loop keeps waiting on it as well.
-				if (status == FT4222.FT4222_CONTROLLER_STATUS.CONTROLLER_BUSY)
-					status = FT4222.FT4222_CONTROLLER_STATUS.BUSY;
-			} while (status.HasFlag(FT4222.FT4222_CONTROLLER_STATUS.BUSY));
+				if (status == FT4222.FT4222_CONTROLLER_STATUS.I2CM_CONTROLLER_BUSY)
+					status = FT4222.FT4222_CONTROLLER_STATUS.I2CM_BUS_BUSY;
+			} while (status.HasFlag(FT4222.FT4222_CONTROLLER_STATUS.I2CM_BUS_BUSY));
 
 			// Success is exactly IDLE, or, when allowed, IDLE with a data NACK and the error flag.
-			if (status != FT4222.FT4222_CONTROLLER_STATUS.IDLE && !(ignoreDataNack && status == (FT4222.FT4222_CONTROLLER_STATUS.IDLE | FT4222.FT4222_CONTROLLER_STATUS.ERR_DATA_NACK | FT4222.FT4222_CONTROLLER_STATUS.ERROR)))
+			if (status != FT4222.FT4222_CONTROLLER_STATUS.I2CM_IDLE && !(ignoreDataNack && status == (FT4222.FT4222_CONTROLLER_STATUS.I2CM_IDLE | FT4222.FT4222_CONTROLLER_STATUS.I2CM_DATA_NACK | FT4222.FT4222_CONTROLLER_STATUS.I2CM_ERROR)))
 			{
 				if (!silent)
 					log.Info("CheckI2CStatus returned " + status);

@@ -4,7 +4,6 @@ using System.Reflection;
 
 using Ixveren.Common;
 using Ixveren.SmartTuner.Coder;
-using Ixveren.SmartTuner.LaserTuner;
 
 namespace Ixveren.SmartTuner.Optic {
     public abstract class OpticBase : IOptic {
@@ -206,7 +205,7 @@ namespace Ixveren.SmartTuner.Optic {
         /// <summary>
         /// silentFail is passed through to the coder unchanged.
         /// </summary>
-        protected async Task<RegArray> Read(I2CAddr device, int? addr, int regCount, int bytesPerReg, bool silentFail = false) {
+        protected async Task<RegArray> Read(I2CAddr device, int? addr, int regCount = 1, int bytesPerReg = 1, bool silentFail = false) {
             if (slot == null) {
                 log.Warn("Attempted to call IOptic.Read(...) without Open(...)");
                 throw new OpticNotOpenException(this);

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 
 using Ixveren.Common;
-using Ixveren.SmartTuner.LaserTuner;
 
 namespace Ixveren.SmartTuner.Optic {
     public class OpticController {
