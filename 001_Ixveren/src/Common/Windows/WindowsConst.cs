@@ -1,0 +1,25 @@
+using System;
+
+namespace Ixveren.Common.Windows
+{
+    /// <summary>
+    /// Constants of the Windows API that the device classes pass to setupapi and kernel32.
+    /// </summary>
+    public static class WindowsConst
+    {
+        public static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+
+        /// <summary>
+        /// Flags of SetupDiGetClassDevs.
+        /// </summary>
+        [Flags]
+        public enum DIGCF : uint
+        {
+            DEFAULT = 0x01,
+            PRESENT = 0x02,
+            ALLCLASSES = 0x04,
+            PROFILE = 0x08,
+            DEVICEINTERFACE = 0x10
+        }
+    }
+}
