@@ -104,6 +104,7 @@ namespace Ixveren.SmartTuner.Coder
 
         protected void AddSlot(ISlot slot)
         {
+            slots.Add(slot);
             if (!slotsByForm.ContainsKey(slot.Form))
                 slotsByForm[slot.Form] = new List<ISlot>();
             slotsByForm[slot.Form].Add(slot);
