@@ -9,7 +9,7 @@ namespace Ixveren.Common.USB
 {
     /// <summary>
     /// Lists the present devices every interval and raises DeviceAdded and DeviceRemoved for the
-    /// differences from the last list. The first list is taken by Start and raises nothing.
+    /// differences from the last list. The first list, taken as soon as it starts, raises nothing.
     /// </summary>
     public class DeviceMonitor
     {
@@ -26,7 +26,7 @@ namespace Ixveren.Common.USB
         private readonly Func<IEnumerable<Device>> getDevices;
         private readonly int msInterval;
         private Timer timer;
-        private HashSet<Device> lastDevices = new HashSet<Device>();
+        private HashSet<Device> lastDevices;
 
         public DeviceMonitor(Func<IEnumerable<Device>> getDevices, int msInterval)
         {
@@ -36,9 +36,9 @@ namespace Ixveren.Common.USB
 
         public void Start()
         {
-            lastDevices = new HashSet<Device>(getDevices());
             // One shot at a time, armed again after each pass, so passes never overlap.
-            timer = new Timer(_ => Poll(), null, msInterval, Timeout.Infinite);
+            timer = new Timer(_ => Poll(), null, Timeout.Infinite, Timeout.Infinite);
+            timer.Change(0, Timeout.Infinite);
         }
 
         private void Poll()
@@ -46,10 +46,13 @@ namespace Ixveren.Common.USB
             try
             {
                 var devices = new HashSet<Device>(getDevices());
-                foreach (var device in lastDevices.Except(devices).ToList())
-                    DeviceRemoved?.Invoke(this, new DeviceMonitorEventArgs { Device = device });
-                foreach (var device in devices.Except(lastDevices).ToList())
-                    DeviceAdded?.Invoke(this, new DeviceMonitorEventArgs { Device = device });
+                if (lastDevices != null)
+                {
+                    foreach (var device in lastDevices.Except(devices).ToList())
+                        DeviceRemoved?.Invoke(this, new DeviceMonitorEventArgs { Device = device });
+                    foreach (var device in devices.Except(lastDevices).ToList())
+                        DeviceAdded?.Invoke(this, new DeviceMonitorEventArgs { Device = device });
+                }
                 lastDevices = devices;
             }
             catch (Exception ex)
