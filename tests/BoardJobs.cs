@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Threading.Tasks;
 using Ixveren.SmartTuner.Coder;
 using Ixveren.SmartTuner.Optic;
@@ -102,7 +101,7 @@ namespace Ixveren.Tests
 
             var removed = bench.NextOpticEvent(false, OpticForm.SFP);
             var xfpEvent = await Insert(OpticForm.XFP, Xfp("J3"));
-            Assert.Empty((await removed).FilledSlots.Where(s => s.Form == OpticForm.SFP));
+            Assert.DoesNotContain((await removed).FilledSlots, s => s.Form == OpticForm.SFP);
             AssertModule(await Bench.ReadOptic(xfpEvent.Slot), "XFP", "J3", 1);
         }
 
