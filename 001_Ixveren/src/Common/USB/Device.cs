@@ -58,10 +58,5 @@ namespace Ixveren.Common.USB
                 USBProductID = int.Parse(match.Groups[2].Value, NumberStyles.HexNumber);
             }
         }
-
-        public override string ToString()
-        {
-            return InstanceID;
-        }
     }
 }

@@ -15,10 +15,8 @@ namespace Ixveren.Common.Windows
         [Flags]
         public enum DIGCF : uint
         {
-            DEFAULT = 0x01,
             PRESENT = 0x02,
             ALLCLASSES = 0x04,
-            PROFILE = 0x08,
             DEVICEINTERFACE = 0x10
         }
     }
