@@ -174,15 +174,16 @@ namespace Ixveren.SmartTuner
         /// </summary>
         private async Task ReadOpticInSlot(Coder.ISlot slot)
         {
-            optic = Optic.OpticController.Instance.CreateOptic(slot.Form);
-            await optic.Open(slot);
+            // Several removals can start reads at once, so each call uses the optic it created.
+            var newOptic = optic = Optic.OpticController.Instance.CreateOptic(slot.Form);
+            await newOptic.Open(slot);
             try
             {
-                await optic.ReadOpticInfo();
+                await newOptic.ReadOpticInfo();
                 this.slot = slot;
-                Application.Current.Dispatcher.Invoke(new Action(() => { OpticDetected?.Invoke(this, new OpticUpdatedEventArgs() { Optic = optic }); }));
+                Application.Current.Dispatcher.Invoke(new Action(() => { OpticDetected?.Invoke(this, new OpticUpdatedEventArgs() { Optic = newOptic }); }));
             }
-            finally { await optic.Close(CoderController.Instance.TxEnabled); }
+            finally { await newOptic.Close(CoderController.Instance.TxEnabled); }
         }
 
         private void OnCoderAttached(object sender, CoderController.CoderDetectionEventArgs e)
