@@ -36,6 +36,13 @@ namespace Ixveren.Tests
 
         protected abstract string StartSerial { get; }
 
+        /// <summary>
+        /// A second board of the kind, and the serial number its coder reports.
+        /// </summary>
+        protected virtual string SecondBoardLine => BoardLine.Replace(UsbSerial, UsbSerial + "-2");
+
+        protected virtual string SecondBoardSerial => UsbSerial + "-2";
+
         protected string Sfp(string test, bool tunable = true) => Module("SFP", test, tunable);
 
         protected string Xfp(string test, bool tunable = true) => Module("XFP", test, tunable);
@@ -110,6 +117,14 @@ namespace Ixveren.Tests
         {
             var e = await Insert(OpticForm.XFP, Sfp("J3two") + Xfp("J3two"));
             Assert.True(e.FilledSlots.Count > 1);
+        }
+
+        [Fact]
+        public async Task J3_ReadsTheModuleInTheSecondOfTwoBoards()
+        {
+            var e = await Insert(OpticForm.SFP, SecondBoardLine + Sfp("second"));
+            Assert.Equal(SecondBoardSerial, e.Slot.Coder.SerialNumber);
+            AssertModule(await Bench.ReadOptic(e.Slot), "SFP", "second", 1);
         }
 
         [Fact]

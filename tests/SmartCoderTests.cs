@@ -18,6 +18,8 @@ namespace Ixveren.Tests
         protected override string BoardLine => "board SmartCoder FTVOP0LL 12345\n";
         protected override string BoardSerial => "12345";
         protected override string StartSerial => "54321";
+        protected override string SecondBoardLine => "board SmartCoder - 54321\n";
+        protected override string SecondBoardSerial => StartSerial;
 
         [Fact]
         public async Task J2_ABoardWithAnotherFtdiSerialIsNoCoder()

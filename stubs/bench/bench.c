@@ -582,6 +582,19 @@ int HidD_FreePreparsedData(void *pp)
     return 1;
 }
 
+/* the board's USB serial number in UTF-16, null-terminated; len counts bytes */
+int HidD_GetSerialNumberString(void *h, uint16_t *buf, uint32_t len)
+{
+    lock();
+    Handle *x = h_get(h, H_FILE);
+    Board *b = x ? h_board(x) : NULL;
+    size_t n = b ? strlen(b->serial) : 0;
+    int ok = b && len >= 2 * (n + 1);
+    for (size_t i = 0; ok && i <= n; i++) buf[i] = (uint8_t)b->serial[i];
+    unlock();
+    return ok ? 1 : fail(b ? 122 : 6);
+}
+
 int HidP_GetCaps(void *pp, uint16_t *caps)
 {
     if (!pp) return (int)0xC0110001;     /* HIDP_STATUS_INVALID_PREPARSED_DATA */
@@ -606,9 +619,13 @@ void *CreateFile(const char *path, uint32_t access, uint32_t share, void *sec, u
         if (!b->used || !b->plugged || b->kind == SC1) continue;
         hid_path(b, p, sizeof p);
         if (strcasecmp(p, path)) continue;
+        int shared = 0;                  /* another open handle keeps the board's queue and protocol */
+        for (int k = 0; k < HMAX; k++) shared |= hs[k].type == H_FILE && hs[k].board == i && hs[k].gen == b->gen;
         if (!(h = h_new(H_FILE, i))) h = INVALID_HANDLE, err = 4;   /* ERROR_TOO_MANY_OPEN_FILES */
-        b->qn = b->rxlen = b->rxbad = b->resplen = b->respoff = b->got = 0;   /* fresh queue and protocol */
-        b->rov = NULL;
+        if (!shared) {
+            b->qn = b->rxlen = b->rxbad = b->resplen = b->respoff = b->got = 0;   /* fresh queue and protocol */
+            b->rov = NULL;
+        }
         break;
     }
     unlock();

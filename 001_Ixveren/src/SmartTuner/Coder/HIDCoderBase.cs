@@ -8,7 +8,8 @@ namespace Ixveren.SmartTuner.Coder
 {
     /// <summary>
     /// Base of the coders that speak HID reports: connecting opens the HID interface of the
-    /// board's vendor and product ID, and the board classes read and write whole reports.
+    /// board's vendor and product ID and serial number, and the board classes read and write
+    /// whole reports.
     /// </summary>
     public abstract class HIDCoderBase : CoderBase
     {
@@ -33,7 +34,9 @@ namespace Ixveren.SmartTuner.Coder
         protected override async Task Connect()
         {
             await Task.Yield();
-            hid = HIDDevice.Open(vendorID, productID);
+            // Without a serial number Windows makes up the instance ID, which then holds '&', and
+            // the first interface with the board's IDs is taken.
+            hid = HIDDevice.Open(vendorID, productID, SerialNumber.Contains("&") ? null : SerialNumber);
             if (hid == null)
                 throw new IOException(string.Format("{0} #{1} has no HID interface present", CoderType, SerialNumber));
             ConnectTime = DateTime.Now;
