@@ -44,7 +44,18 @@ namespace Ixveren.Tests
             PullAll().Wait();
         }
 
-        public void Plug(string benchText) => File.WriteAllText(path, benchText);
+        /// <summary>
+        /// Writes the text beside the bench file and renames it over the file, so the bench never
+        /// reads a half-written file.
+        /// </summary>
+        public void Plug(string benchText)
+        {
+            File.WriteAllText(path + ".new", benchText);
+            if (File.Exists(path))
+                File.Replace(path + ".new", path, null);
+            else
+                File.Move(path + ".new", path);
+        }
 
         public async Task PullAll()
         {
