@@ -48,6 +48,19 @@ namespace Ixveren.Common.USB
 
         public int USBProductID { get; private set; }
 
+        /// <summary>
+        /// The USB serial number that ends the instance ID, or null when the device has none and
+        /// Windows made up that part, which then holds '&amp;'.
+        /// </summary>
+        public string USBSerialNumber
+        {
+            get
+            {
+                string last = InstanceID.Substring(InstanceID.LastIndexOf('\\') + 1);
+                return last.Contains("&") ? null : last;
+            }
+        }
+
         public Device(string instanceID)
         {
             InstanceID = instanceID;

@@ -23,8 +23,7 @@ namespace Ixveren.SmartTuner.Coder
         protected FTDICoderBase(Device device)
             : base(device)
         {
-            var usbSerial = device.InstanceID.Substring(device.InstanceID.LastIndexOf('\\') + 1);
-            FTDISerialNumber = (usbSerial.Contains("&") ? "" : usbSerial) + "A";
+            FTDISerialNumber = device.USBSerialNumber + "A";
         }
 
         /// <summary>

@@ -15,6 +15,7 @@ namespace Ixveren.SmartTuner.Coder
     {
         private readonly int vendorID;
         private readonly int productID;
+        private readonly string usbSerialNumber;
         private HIDDevice hid;
 
         protected HIDCoderBase(Device device)
@@ -22,6 +23,7 @@ namespace Ixveren.SmartTuner.Coder
         {
             vendorID = device.USBVendorID;
             productID = device.USBProductID;
+            usbSerialNumber = device.USBSerialNumber;
             // A USB device with a serial number ends its instance ID with it.
             SerialNumber = device.InstanceID.Substring(device.InstanceID.LastIndexOf('\\') + 1);
         }
@@ -34,9 +36,8 @@ namespace Ixveren.SmartTuner.Coder
         protected override async Task Connect()
         {
             await Task.Yield();
-            // Without a serial number Windows makes up the instance ID, which then holds '&', and
-            // the first interface with the board's IDs is taken.
-            hid = HIDDevice.Open(vendorID, productID, SerialNumber.Contains("&") ? null : SerialNumber);
+            // A board without a USB serial number takes the first interface with the board's IDs.
+            hid = HIDDevice.Open(vendorID, productID, usbSerialNumber);
             if (hid == null)
                 throw new IOException(string.Format("{0} #{1} has no HID interface present", CoderType, SerialNumber));
             ConnectTime = DateTime.Now;
