@@ -18,6 +18,7 @@ namespace Ixveren.Tests
             Assert.Equal(new byte[] { 0x15, 0xC4, 0xA0, 0x44 }, bytes);
             Assert.Equal("15C4A044", bytes.ByteArrayToHex());
             Assert.Equal(new byte[] { 0xC4, 0xA0 }, bytes.ByteArraySlice(1, 2));
+            Assert.Equal(new byte[] { 0x15, 0xC4 }, ByteUtil.MakeByteArray(Command.POWER_WRITE, null, 0x1C4));
         }
 
         [Fact]
@@ -46,6 +47,19 @@ namespace Ixveren.Tests
             Assert.Equal(0, RegArray.ERROR.RegisterCount);
             Assert.Null(RegArray.ERROR.ToByteArray());
             Assert.Equal(new RegArray(1, new byte[] { 7, 8 }), new RegArray(1, new byte[] { 7, 8 }));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 0 }, regs.ToByteArray());
+            Assert.Equal(regs, new RegArray(2, new byte[] { 1, 2, 3, 4, 5 }));
+            Assert.True(RegArray.ERROR.Equals(RegArray.ERROR));
+            Assert.False(new RegArray(1, new byte[] { 7, 8 }).Equals(new RegArray(2, new byte[] { 7, 8, 9 })));
+        }
+
+        [Fact]
+        public void I2CAddressesGiveBackTheAddressTheyWereMadeFrom()
+        {
+            Assert.Equal(0x50, I2CAddr.I2C_7bit(0x50).ProperAddress);
+            var tenBit = I2CAddr.I2C_10bit(0x3FF);
+            Assert.Equal(0x3FF, tenBit.ProperAddress);
+            Assert.Equal(new byte[] { 0x03, 0xFF }, tenBit.ProperAddressBytes);
         }
 
         [Fact]

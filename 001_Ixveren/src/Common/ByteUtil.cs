@@ -247,9 +247,9 @@ namespace Ixveren.Common
         public static byte[] MakeByteArray(params object[] values)
         {
             //How many bytes are we holding?
-            int size = values.Length;
-            // size begins at one slot per argument and each byte array adds its length minus one,
-            // so an empty array takes one slot fewer.
+            int size = values.Count(v => v != null);
+            // size begins at one slot per non-null argument and each byte array adds its length
+            // minus one, so an empty array takes one slot fewer.
             int index = 0;
             for (int i = 0; i < values.Length; i++)
             {

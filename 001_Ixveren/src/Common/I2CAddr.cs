@@ -98,7 +98,7 @@ namespace Ixveren.Common
             {
                 // Reverses the constructors: 0xA0 gives 0x50, and 0xF6FF gives 0x3FF after the
                 // bits are shifted back down and the marker dropped.
-                return (Is10Bit) ? ((addr & 0xFE00) >> 1 | addr & 0xFF) : (addr & 0xFE) >> 1;
+                return (Is10Bit) ? ((addr & 0x0600) >> 1 | addr & 0xFF) : (addr & 0xFE) >> 1;
             }
         }
     }

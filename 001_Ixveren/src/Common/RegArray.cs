@@ -33,10 +33,15 @@ namespace Ixveren.Common {
                 return false;
             }
             RegArray other = (RegArray)obj;
-            if (RegisterCount != other.RegisterCount) {
+            // Arrays of different register widths differ, as GetHashCode hashes the bytes alone;
+            // ERROR equals only itself.
+            if (RegisterCount != other.RegisterCount || BytesPerRegister != other.BytesPerRegister) {
                 return false;
             }
-            // Both sides are compared at the wider register size.
+            if (Data == null || other.Data == null) {
+                return Data == other.Data;
+            }
+            // Both sides have the same register width here.
             int cmpBPR = Math.Max(BytesPerRegister, other.BytesPerRegister);
             return (obj is RegArray) && ToByteArray(cmpBPR).SequenceEqual(other.ToByteArray(cmpBPR));
         }
@@ -65,8 +70,9 @@ namespace Ixveren.Common {
                         res = Data;
                     } else {
                         res = new byte[regCount.Value * bytesPerRegister.Value];
-                        // Slices registers regOffset .. regOffset+regCount-1.
-                        Array.Copy(Data, regOffset * bytesPerRegister.Value, res, 0, regCount.Value * bytesPerRegister.Value);
+                        // Slices registers regOffset .. regOffset+regCount-1; a short last register
+                        // is padded with zeros.
+                        Array.Copy(Data, regOffset * bytesPerRegister.Value, res, 0, Math.Min(regCount.Value * bytesPerRegister.Value, Data.Length - regOffset * bytesPerRegister.Value));
                     }
                 } else {
                     res = new byte[regCount.Value * bytesPerRegister.Value];
