@@ -184,9 +184,9 @@ namespace Ixveren.SmartTuner.Coder
 					boardBytesPerReg,
 					async (addr, chunk, buffer, bufferOffset) =>
 					{
-						// Sized from the whole regCount, not from the chunk, so each page asks the
-						// board for the full request length.
-						int bytesToRead = regCount * boardBytesPerReg;
+						// Sized from the page's register count, so each page asks the board only
+						// for its own registers.
+						int bytesToRead = chunk * boardBytesPerReg;
 						byte[] response = null;
 
 
@@ -212,12 +212,15 @@ namespace Ixveren.SmartTuner.Coder
 								{
 									byte[] conform_data = new byte[]
 									{
-										device.AddressBytes[1]
+										0x00,
+										device.AddressBytes[1],
+										(byte)addr
 									};
 
 									// A 10-bit address with a register offset is sent as a write
-									// of the low address byte first. The raw read only follows
-									// once the board reports STATUS_OK for that write.
+									// of the low address byte and the page's offset first, as in
+									// Write. The raw read only follows once the board reports
+									// STATUS_OK for that write.
 									await HIDWriteChunked(MakeHIDBuffer(REPORT_ID_CMD, 0, CMD_WRITE, device.AddressBytes[0], null, conform_data));
 
 									response = await HIDReadChunked();
@@ -259,8 +262,8 @@ namespace Ixveren.SmartTuner.Coder
 									//Form a complete command for data read at a specific location
 									byte[] data = new byte[]
 									{
-										(byte)(startAddr.GetValueOrDefault() >> 8),
-										(byte)(startAddr.GetValueOrDefault()),
+										(byte)(addr.GetValueOrDefault() >> 8),
+										(byte)(addr.GetValueOrDefault()),
 										(byte)(bytesToRead >> 8),
 										(byte)bytesToRead
 									};
@@ -334,14 +337,14 @@ namespace Ixveren.SmartTuner.Coder
 						if(device.Is10Bit)
 						{
 							if(startAddr.HasValue)
-								address = new byte[] { 0x00, device.AddressBytes[1], (byte)startAddr };
+								address = new byte[] { 0x00, device.AddressBytes[1], (byte)addr };
 							else
 								address = new byte[] { 0x00, device.AddressBytes[1] };
 						} 
 						else
 						{
 							if(startAddr.HasValue)
-								address = new byte[] { (byte)(startAddr >> 8), (byte)startAddr };
+								address = new byte[] { (byte)(addr >> 8), (byte)addr };
 							else if(chunk.Length > 0)
 								address = new byte[1];
 						}
