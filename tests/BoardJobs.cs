@@ -163,6 +163,7 @@ namespace Ixveren.Tests
 
             await CoderController.Instance.AllPowerOff();
             Assert.Equal(0, bench.Lines(UsbSerial) & Bench.POWER);
+            AssertModule(await Bench.ReadOptic(e.Slot), "SFP", "J7", 1);
         }
     }
 }

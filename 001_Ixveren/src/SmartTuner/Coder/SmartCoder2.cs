@@ -341,6 +341,7 @@ namespace Ixveren.SmartTuner.Coder
         protected override async Task SetPowerAllOff()
         {
             await MessageWrite(ByteUtil.MakeByteArray(SCCmd.POWER_WRITE, 0));
+            power = false;
         }
 
         private async Task<bool> ReadPower()
