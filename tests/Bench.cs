@@ -148,9 +148,9 @@ namespace Ixveren.Tests
         public static async Task Tune(IOptic optic, ISlot slot, Channel channel)
         {
             CoderController.Instance.DetectOptics = false;
-            await optic.Open(slot);
             try
             {
+                await optic.Open(slot);
                 await slot.Coder.SetTxEnabled(slot, true);
                 await optic.TuneChannel(channel.InternalNumber);
                 await optic.WaitOpticTuned(channel.InternalNumber);

@@ -128,6 +128,17 @@ namespace Ixveren.Tests
         }
 
         [Fact]
+        public async Task J3_AModulePulledBeforeItIsReadFailsAndLeavesTheBoardFree()
+        {
+            var e = await Insert(OpticForm.SFP, Sfp("pulled"));
+            var removed = bench.NextOpticEvent(false, OpticForm.SFP);
+            bench.Plug(BoardLine);
+            await removed;
+            await Assert.ThrowsAsync<OpticBase.OpticTimeoutException>(() => Bench.ReadOptic(e.Slot));
+            AssertModule(await Bench.ReadOptic((await Insert(OpticForm.SFP, Sfp("pulled"))).Slot), "SFP", "pulled", 1);
+        }
+
+        [Fact]
         public async Task J5_TunedSfpAndXfpKeepTheChannelThroughAPowerCycle()
         {
             foreach (var form in new[] { OpticForm.SFP, OpticForm.XFP })

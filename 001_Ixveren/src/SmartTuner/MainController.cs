@@ -112,11 +112,12 @@ namespace Ixveren.SmartTuner
                 Application.Current.Dispatcher.Invoke(new Action(() => { TuningStarted?.Invoke(this, new TuningEventArgs() { TuningChannel = channel }); }));
 
                 // Detection stays off during tuning so the power cycle below does not raise
-                // removal or insertion events. The finally block switches it back on.
+                // removal or insertion events. The finally block switches it back on, also when
+                // the open fails.
                 CoderController.Instance.DetectOptics = false;
-                await optic.Open(slot);
                 try
                 {
+                    await optic.Open(slot);
                     // TX is enabled for the whole tune whatever the UI setting is. The finally
                     // block turns it off again unless the UI asked for it.
                     await slot.Coder.SetTxEnabled(slot, true);
@@ -154,7 +155,8 @@ namespace Ixveren.SmartTuner
                         try { await slot.Coder.SetTxEnabled(slot, false); } catch (Exception) { }
 
                     // The optic stays powered when the UI has TX enabled. An error from the TX-off
-                    // call above is swallowed so this close and the detection restart still run.
+                    // call above is swallowed so this close and the detection restart still run;
+                    // the close does nothing when an open failed.
                     await optic.Close(CoderController.Instance.TxEnabled);//Keep optic on if TX is enabled
                     CoderController.Instance.DetectOptics = true;//Start looking for optics again
                 }

@@ -29,7 +29,8 @@ namespace Ixveren.SmartTuner.Optic {
         }
 
         /// <summary>
-        /// Requests the coder before storing the slot, so Close can release it later.
+        /// Requests the coder before storing the slot, so Close can release it later. An open that
+        /// fails closes again, so the coder is not left held.
         /// </summary>
         protected async Task Open(ISlot slot, bool initialPower) {
             if (null == slot) {
@@ -39,22 +40,30 @@ namespace Ixveren.SmartTuner.Optic {
             await slot.Coder.Request();
             this.slot = slot;
 
-            await slot.Coder.SetTxEnabled(slot, CoderController.Instance.TxEnabled);
+            try {
+                await slot.Coder.SetTxEnabled(slot, CoderController.Instance.TxEnabled);
 
-            // Power is toggled only when it differs from the wanted state, and the ready wait
-            // happens only after powering on.
-            if (initialPower != slot.Coder.GetPower(slot)) {
-                await SetPower(initialPower);
-                if (initialPower) {
-                    await WaitOpticReady(PowerOnTimeoutMS);
+                // Power is toggled only when it differs from the wanted state, and the ready wait
+                // happens only after powering on.
+                if (initialPower != slot.Coder.GetPower(slot)) {
+                    await SetPower(initialPower);
+                    if (initialPower) {
+                        await WaitOpticReady(PowerOnTimeoutMS);
+                    }
                 }
+            } catch (Exception) {
+                await Close(CoderController.Instance.TxEnabled);
+                throw;
             }
         }
 
         /// <summary>
-        /// Requires a prior Open; slot is null otherwise.
+        /// Does nothing when the optic is not open, as after a failed Open.
         /// </summary>
         public async Task Close(bool leavePowered = false) {
+            if (slot == null) {
+                return;
+            }
             // Power is left as is when the coder is detached; the slot is released and cleared
             // either way.
             if (slot.Coder.Attached && !leavePowered) {
