@@ -172,17 +172,18 @@ namespace Ixveren.SmartTuner
  
         /// <summary>
         /// Reads the module in the given slot and raises OpticDetected. The optic is closed whether
-        /// or not the read succeeds. The slot field changes only after a successful read.
+        /// or not the read succeeds. The slot and optic fields change only after a successful read.
         /// </summary>
         private async Task ReadOpticInSlot(Coder.ISlot slot)
         {
             // Several removals can start reads at once, so each call uses the optic it created.
-            var newOptic = optic = Optic.OpticController.Instance.CreateOptic(slot.Form);
+            var newOptic = Optic.OpticController.Instance.CreateOptic(slot.Form);
             await newOptic.Open(slot);
             try
             {
                 await newOptic.ReadOpticInfo();
                 this.slot = slot;
+                optic = newOptic;
                 Application.Current.Dispatcher.Invoke(new Action(() => { OpticDetected?.Invoke(this, new OpticUpdatedEventArgs() { Optic = newOptic }); }));
             }
             finally { await newOptic.Close(CoderController.Instance.TxEnabled); }
