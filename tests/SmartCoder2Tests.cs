@@ -1,4 +1,6 @@
+using System.Threading;
 using System.Threading.Tasks;
+using Ixveren.SmartTuner.Coder;
 using Ixveren.SmartTuner.Optic;
 using Xunit;
 
@@ -28,6 +30,35 @@ namespace Ixveren.Tests
                 Assert.False(optic.IsTunable);
                 Assert.Null(optic.TunableChannelGrid);
             }
+        }
+
+        [Fact]
+        public async Task J3_DetectionSwitchedOffAndOnRaisesAnInsertionOnce()
+        {
+            var attached = bench.NextCoderEvent(true, BoardSerial);
+            bench.Plug(BoardLine);
+            var coder = (await attached).Coder;
+            CoderController.Instance.DetectOptics = false;
+            CoderController.Instance.DetectOptics = true;
+
+            int count = 0;
+            CoderController.OpticDetectionEventHandler counter = (s, e) => Interlocked.Increment(ref count);
+            CoderController.Instance.OpticInserted += counter;
+            try
+            {
+                // Each pass waits for the board while it is held, as it is while a module is read.
+                await coder.Request();
+                bench.Plug(BoardLine + Sfp("once"));
+                await Task.Delay(1000);
+                coder.Release();
+                await Bench.WaitUntil(() => count > 0, "insertion");
+                await Task.Delay(1000);
+            }
+            finally
+            {
+                CoderController.Instance.OpticInserted -= counter;
+            }
+            Assert.Equal(1, count);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using Ixveren.Common;
 using Ixveren.Common.USB;
 using System.Threading;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -18,13 +19,15 @@ namespace Ixveren.SmartTuner.Coder
         private static readonly Lazy<CoderController> instance = new Lazy<CoderController>(() => new CoderController());
 
         private readonly object lockObj = new object();
-        private Dictionary<string, ICoder> instanceIDToCoder = new Dictionary<string, ICoder>();
+        // Concurrent, since USB events, the detection worker and the TX worker use them at once.
+        private ConcurrentDictionary<string, ICoder> instanceIDToCoder = new ConcurrentDictionary<string, ICoder>();
         private HashSet<string> nonCoderDevices = new HashSet<string>();
-        private Dictionary<ICoder, HashSet<ISlot>> slotsFilledByCoder = new Dictionary<ICoder, HashSet<ISlot>>();
+        private ConcurrentDictionary<ICoder, HashSet<ISlot>> slotsFilledByCoder = new ConcurrentDictionary<ICoder, HashSet<ISlot>>();
 
         private bool _DetectOptics;
         private bool _TxEnabled;
         private readonly SemaphoreSlim resumeDetectOpticsWork = new SemaphoreSlim(0);
+        private readonly SemaphoreSlim detectOpticsWorker = new SemaphoreSlim(1, 1);
 
         public static CoderController Instance => instance.Value;
 
@@ -38,10 +41,16 @@ namespace Ixveren.SmartTuner.Coder
                     if (_DetectOptics != value)
                     {
                         _DetectOptics = value;
-                        // Setting true starts a new worker; setting false wakes a worker paused on
-                        // the semaphore so it can see the flag and leave.
+                        // Setting true starts a new worker once the last one has left, or leaves
+                        // that one running if it sees the flag set again; setting false wakes a
+                        // worker paused on the semaphore so it can see the flag and leave.
                         if (value) // start work
-                            Task.Run(DetectOpticsWork);
+                            Task.Run(async () =>
+                            {
+                                await detectOpticsWorker.WaitAsync();
+                                try { await DetectOpticsWork(); }
+                                finally { detectOpticsWorker.Release(); }
+                            });
                         else // stop work
                             resumeDetectOpticsWork.Release();
                     }
@@ -174,8 +183,9 @@ namespace Ixveren.SmartTuner.Coder
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                log.WarnFormat("Could not create a coder for {0}: {1}", dev.InstanceID, ex.Message);
             }
             return coder;
         }
@@ -198,8 +208,8 @@ namespace Ixveren.SmartTuner.Coder
                     foreach (var slot in slotsFilledByCoder[coder])
                         OpticRemoved?.Invoke(this, new OpticDetectionEventArgs { Slot = slot, FilledSlots = NO_SLOTS });
 
-                    instanceIDToCoder.Remove(coder.InstanceID);
-                    slotsFilledByCoder.Remove(coder);
+                    instanceIDToCoder.TryRemove(coder.InstanceID, out _);
+                    slotsFilledByCoder.TryRemove(coder, out _);
                     CoderDetached?.Invoke(this, new CoderDetectionEventArgs { Coder = coder, AttachedCoders = attachedCoders });
                 }
             }
@@ -230,8 +240,9 @@ namespace Ixveren.SmartTuner.Coder
                         if (coder.Attached)
                         {
                             // Captured before the new detection result replaces the set, so it can
-                            // be compared against the old one.
-                            var previousSlotsFilled = slotsFilledByCoder[coder];
+                            // be compared against the old one; a coder detached meanwhile is skipped.
+                            if (!slotsFilledByCoder.TryGetValue(coder, out var previousSlotsFilled))
+                                continue;
                             try
                             {
                                 // Optics may be removed while coder is held, must update after it is released
@@ -282,11 +293,11 @@ namespace Ixveren.SmartTuner.Coder
         {
             foreach (var coder in GetAttachedCoders())
             {
-                if (slotsFilledByCoder[coder].Any())
+                if (slotsFilledByCoder.TryGetValue(coder, out var filledSlots) && filledSlots.Any())
                 {
                     using (await coder.RequestAutoRelease())
                     {
-                        foreach (var slot in slotsFilledByCoder[coder])
+                        foreach (var slot in filledSlots)
                         {
                             // Transmitter and power follow the same flag, so turning TxEnabled off
                             // also cuts module power.
