@@ -86,8 +86,16 @@ namespace Ixveren
             if (driverInstallNeeded)
             {
                 MessageBox.Show("Before running QualaTra, you must install the drivers for the coding board, and plug it in.");
-                // The "runas" verb prompts for elevation and only works with shell execute.
-                Process.Start(new ProcessStartInfo(driverInstaller) { UseShellExecute = true, Verb = "runas" });
+                // The "runas" verb prompts for elevation and only works with shell execute. A declined
+                // prompt or a missing installer throws; the program still shuts down.
+                try
+                {
+                    Process.Start(new ProcessStartInfo(driverInstaller) { UseShellExecute = true, Verb = "runas" });
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    log.Error("Driver installer not started: " + ex.Message);
+                }
                 Current.Shutdown();
             }
             // False tells the caller not to open the main window.

@@ -62,8 +62,8 @@ namespace Ixveren.Common.USB
             {
                 Guid tempGuid = (Guid)interfaceGuid;
                 // PRESENT limits the set to devices that are attached now; instanceID is passed as
-                // the Enumerator filter.
-                Handle = SetupDiGetClassDevs(ref tempGuid, instanceID, IntPtr.Zero, WindowsConst.DIGCF.PRESENT | WindowsConst.DIGCF.ALLCLASSES | WindowsConst.DIGCF.DEVICEINTERFACE);
+                // the Enumerator filter. Without ALLCLASSES only the given interface is listed.
+                Handle = SetupDiGetClassDevs(ref tempGuid, instanceID, IntPtr.Zero, WindowsConst.DIGCF.PRESENT | WindowsConst.DIGCF.DEVICEINTERFACE);
             }
             else
             {

@@ -104,7 +104,7 @@ namespace Ixveren.SmartTuner.Optic
                 // The extra arguments read register 110; an empty result keeps the poll going
                 // rather than passing.
                 RegArray rs = await Read(DEVICE_A0, 110, 1, 1, true);
-                byte status = rs.ToByteArray()[0];
+                byte status = (rs.RegisterCount > 0) ? rs.ToByteArray()[0] : (byte)0;
                 // Tuning is only requested once bit 2 of register 110 is clear, within 2000 ms.
                 return ((rs.RegisterCount > 0) && !ByteUtil.TestBit(2, status));
             }
