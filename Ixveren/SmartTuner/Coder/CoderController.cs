@@ -172,8 +172,8 @@ namespace Ixveren.SmartTuner.Coder
                     {
                         coder = await SmartCoderPlus.Create(dev);
                     }
-                    else if (0x1915 == dev.USBVendorID
-                        && 0xDEB1 == dev.USBProductID)
+                    else if (SmartCoder2.EXPECTED_USB_VENDOR == dev.USBVendorID
+                        && SmartCoder2.EXPECTED_USB_PRODUCT == dev.USBProductID)
                     {
                         coder = await SmartCoder2.Create(dev);
                     }

@@ -373,7 +373,7 @@ namespace Ixveren.SmartTuner.Coder
                 {
                     var reqWrite = ByteUtil.MakeByteArray(
                         SCCmd.I2C_WRITE,
-                        ((device.ProperAddress >> 8) | HID_REPORT_LEN | (device.Is10Bit ? 0x04 : 0)),
+                        ((device.ProperAddress >> 8) | (int)I2CFlags.START | (device.Is10Bit ? (int)I2CFlags.TENBIT : 0)),
                         device.ProperAddress,
                         addr == null ? new byte[] { } : new byte[] { (byte)addr });
                     byte[] respWrite = await MessageWrite(reqWrite, null, !silentFail);
@@ -387,7 +387,7 @@ namespace Ixveren.SmartTuner.Coder
                 {
                     var reqRead = ByteUtil.MakeByteArray(
                         SCCmd.I2C_READ,
-                        ((device.ProperAddress >> 8) | HID_REPORT_LEN | 0x80 | (device.Is10Bit ? 0x04 : 0)),
+                        ((device.ProperAddress >> 8) | (int)(I2CFlags.START | I2CFlags.STOP) | (device.Is10Bit ? (int)I2CFlags.TENBIT : 0)),
                         device.ProperAddress,
                         regCount * bytesPerReg);
                     byte[] respRead = await MessageWrite(reqRead, null, false);
@@ -437,7 +437,7 @@ namespace Ixveren.SmartTuner.Coder
                 Exception ex = null;
                 byte[] req = ByteUtil.MakeByteArray(
                     SCCmd.I2C_WRITE,
-                    ((device.ProperAddress >> 8) | HID_REPORT_LEN | 0x80 | (device.Is10Bit ? 0x04 : 0)),
+                    ((device.ProperAddress >> 8) | (int)(I2CFlags.START | I2CFlags.STOP) | (device.Is10Bit ? (int)I2CFlags.TENBIT : 0)),
                     device.ProperAddress,
                     addr != null ? new byte[] { (byte)addr } : new byte[] { },
                     data.ToByteArray());
@@ -472,7 +472,7 @@ namespace Ixveren.SmartTuner.Coder
         {
             var req = ByteUtil.MakeByteArray(
                 SCCmd.I2C_ACKPOLL,
-                ((device.ProperAddress >> 8) | (device.Is10Bit ? 0x04 : 0)),
+                ((device.ProperAddress >> 8) | (device.Is10Bit ? (int)I2CFlags.TENBIT : 0)),
                 device.ProperAddress,
                 msTimeout >> 8,
                 msTimeout);
@@ -511,7 +511,7 @@ namespace Ixveren.SmartTuner.Coder
                     PacketReadHID,
                     PacketWriteHID);
 
-                LogRead(CommTarget.REGISTER, (I2CAddr)null, null, new RegArray(1, response));
+                LogRead(CommTarget.REGISTER, null, null, new RegArray(1, response));
 
                 if (checkStatusByte && response[0] != 0)
                     throw new CommBoardException(response);
@@ -577,13 +577,12 @@ namespace Ixveren.SmartTuner.Coder
                     endOfMessage = true;
                 }
 
-                byte[] currentPacket;
-                currentPacket = new byte[PACKET_OFFSET_PAYLOAD + needsOutputThisPacket + PACKET_LEN_FOOTER];
+                byte[] currentPacket = new byte[PACKET_OFFSET_PAYLOAD + needsOutputThisPacket + PACKET_LEN_FOOTER];
                 currentPacket[PACKET_OFFSET_PACKETNUM] = packetNum;
                 if (requestBufOffset == 0) // first packet for this message
-                    currentPacket[PACKET_OFFSET_PACKETNUM] |= 0x40 /* HIDPACKETFLAG_START */;
+                    currentPacket[PACKET_OFFSET_PACKETNUM] |= PACKET_FLAG_START;
                 if (endOfMessage) // last packet for this message
-                    currentPacket[PACKET_OFFSET_PACKETNUM] |= 0x80 /* HIDPACKETFLAG_END */;
+                    currentPacket[PACKET_OFFSET_PACKETNUM] |= PACKET_FLAG_END;
                 currentPacket[PACKET_OFFSET_LEN] = (byte)needsOutputThisPacket;
 
                 Array.Copy(requestWithMessageLen, requestBufOffset, currentPacket, PACKET_OFFSET_PAYLOAD, needsOutputThisPacket);
@@ -613,7 +612,7 @@ namespace Ixveren.SmartTuner.Coder
             try
             {
                 // receive response packets
-                Boolean currentPacketFirst = true;
+                bool currentPacketFirst = true;
                 byte expectedPacketNum = 0;
                 int responseBufOffset = 0;
                 byte[] currentPacket;
@@ -629,27 +628,27 @@ namespace Ixveren.SmartTuner.Coder
                     // read next packet
                     currentPacket = await packetRead(timeout);
                     ValidateReceivedPacket(expectedPacketNum, currentPacket);
-                    if ((responseBufOffset == 0) && ((currentPacket[0] & 0x40) == 0))
+                    if ((responseBufOffset == 0) && ((currentPacket[PACKET_OFFSET_PACKETNUM] & PACKET_FLAG_START) == 0))
                     {
                         // Received an invalid first response packet that did not have the START flag set
                         throw new CommClientException(SCResult.COMM_ERROR_MESSAGE_TRUNCATED);
                     }
-                    if (currentPacket[1] + responseBufOffset > SMARTCODER_MAX_RESPONSE_SIZE)
+                    if (currentPacket[PACKET_OFFSET_LEN] + responseBufOffset > SMARTCODER_MAX_RESPONSE_SIZE)
                     {
                         // Received a message that is too large
                         throw new CommClientException(SCResult.COMM_ERROR_MESSAGE_OVERFLOW);
                     }
 
-                    int responsePacketLen = currentPacket[1] + 2 + 1;
+                    int responsePacketLen = currentPacket[PACKET_OFFSET_LEN] + PACKET_OFFSET_PAYLOAD + PACKET_LEN_FOOTER;
                     currentPacket.ByteArraySlice(0, responsePacketLen);
-                    Array.Copy(currentPacket, MESSAGE_OFFSET_PAYLOAD /*skip packet overhead*/,
+                    Array.Copy(currentPacket, PACKET_OFFSET_PAYLOAD /*skip packet overhead*/,
                                 responseBuf, responseBufOffset /*skip earlier packets in this message*/,
-                                currentPacket[1]  /*this length covers as much as in the packet*/);
-                    responseBufOffset += currentPacket[1]; // advance to next packet destination offset
+                                currentPacket[PACKET_OFFSET_LEN]  /*this length covers as much as in the packet*/);
+                    responseBufOffset += currentPacket[PACKET_OFFSET_LEN]; // advance to next packet destination offset
 
                     expectedPacketNum = (byte)((expectedPacketNum + 1) & PACKETNUM_MASK);
                     currentPacketFirst = false;
-                } while ((currentPacket[0] & 0x80) == 0);
+                } while ((currentPacket[PACKET_OFFSET_PACKETNUM] & PACKET_FLAG_END) == 0);
 
                 // response packets received, reassemble message
                 if (responseBufOffset < MESSAGE_OFFSET_PAYLOAD + MESSAGE_LEN_CHECKSUM)
@@ -676,14 +675,14 @@ namespace Ixveren.SmartTuner.Coder
         private byte[] requestBuf = new byte[SMARTCODER_MAX_REQUEST_SIZE];
         private byte[] responseBuf = new byte[SMARTCODER_MAX_RESPONSE_SIZE];
         private byte[] requestHIDBuf = new byte[HID_REPORT_LEN];
-        private CRC checksum = new Ixveren.Common.CRC16CCITT_FFFF();
+        private CRC checksum = new CRC16CCITT_FFFF();
 
         private async Task<byte[]> PacketReadHID(int msTimeout)
         {
             byte[] response = await HIDRead(msTimeout, true);
             if (response[0] != HID_REPORT_IN_ID)
                 throw new CommException(string.Format("Unexpected HID IN report ID: {0:X2}", response[0]));
-            return response.ByteArraySlice(1, Math.Min(response.Length - 1, MESSAGE_OFFSET_PAYLOAD + response[2] + PACKET_LEN_FOOTER));
+            return response.ByteArraySlice(1, Math.Min(response.Length - 1, PACKET_OFFSET_PAYLOAD + response[2] + PACKET_LEN_FOOTER));
         }
 
         private async Task PacketWriteHID(byte[] data, int msTimeout)
@@ -719,7 +718,7 @@ namespace Ixveren.SmartTuner.Coder
             }
 
             // expected payload length does not match actual payload length
-            if (packet[PACKET_OFFSET_LEN] > (packet.Length - MESSAGE_OFFSET_PAYLOAD) /* length to byte that holds data length */)
+            if (packet[PACKET_OFFSET_LEN] > (packet.Length - PACKET_OFFSET_PAYLOAD) /* length to byte that holds data length */)
                 throw new CommClientException(SCResult.COMM_ERROR_PACKET_LEN_MISMATCH);
         }
     }
