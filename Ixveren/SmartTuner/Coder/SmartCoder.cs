@@ -276,7 +276,7 @@ namespace Ixveren.SmartTuner.Coder
 					ushort dataCount = (ushort)dataBytes.Length;
 
 					// Only the first address byte is passed to the FT4222 as the slave address.
-					FT4222Call(ft4222.I2CMaster_Write((ushort)address[0], dataBytes, dataCount, ref bytesTransferred), s => "Error during read (write address): " + s);
+					FT4222Call(ft4222.I2CMaster_Write(address[0], dataBytes, dataCount, ref bytesTransferred), s => "Error during read (write address): " + s);
 					if (bytesTransferred != dataCount)
 					{
 						exc = ReturnOrThrow(silentFail, new System.IO.IOException("Read operation failed while writing address."));
@@ -291,7 +291,7 @@ namespace Ixveren.SmartTuner.Coder
 				{
 					ushort bytesTransferred = 0;
 					var data = new byte[regCount * bytesPerReg];
-					FT4222Call(ft4222.I2CMaster_Read((ushort)address[0], data, (ushort)data.Length, ref bytesTransferred), s => "Error during read: " + s);
+					FT4222Call(ft4222.I2CMaster_Read(address[0], data, (ushort)data.Length, ref bytesTransferred), s => "Error during read: " + s);
 
 
 					result = new RegArray(bytesPerReg, data);
@@ -350,7 +350,7 @@ namespace Ixveren.SmartTuner.Coder
 			try
 			{
 				Exception exc = null;
-				FT4222Call(ft4222.I2CMaster_Write((ushort)address[0], writeData, (ushort)writeData.Length, ref bytesTransferred), s => "Error during write: " + s);
+				FT4222Call(ft4222.I2CMaster_Write(address[0], writeData, (ushort)writeData.Length, ref bytesTransferred), s => "Error during write: " + s);
 				if (bytesTransferred != writeData.Length)
 				{
 					exc = ReturnOrThrow(silentFail, new System.IO.IOException("Write operation failed (not all data transferred)."));
@@ -444,12 +444,10 @@ namespace Ixveren.SmartTuner.Coder
 			await Write(CommTarget.BOARD_GPIO, null, GPIO_DEVICE, GPIO_CONFIG_ADDR, gpioConfigBytes);
 
 			// NOTE: Since an address is given to a GPIO write, write-then-read will not function properly for that chip. So, we do one manually.
-			const uint PWR_BIT = 0x80;
-			// 0x2004 sets SFP_TXEN and XFP_TXEN; PWR_ON (0x80) is added back only if the pin
-			// currently reads high, so power keeps its state.
-			uint gpioWrite = (uint)0x2004;  // PWR off
+			// PWR_ON is added back only if the pin currently reads high, so power keeps its state.
+			uint gpioWrite = (uint)(GPIO_OUTPUT.SFP_TXEN | GPIO_OUTPUT.XFP_TXEN);  // PWR off
 			if (await GetGPIO((GPIO_INPUT)GPIO_OUTPUT.PWR_ON))
-				gpioWrite |= PWR_BIT;
+				gpioWrite |= (uint)GPIO_OUTPUT.PWR_ON;
 
 			var gpioWriteBytes = new RegArray(1, new byte[]
 			{
