@@ -80,7 +80,7 @@ namespace Ixveren.Common
                 {
                     if ((temp & 1) == 1)
                     {
-                        temp = (uint)((temp >> 1) ^ _Polynomial);
+                        temp = (temp >> 1) ^ _Polynomial;
                     }
                     else
                     {

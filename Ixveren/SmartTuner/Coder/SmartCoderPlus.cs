@@ -405,21 +405,17 @@ namespace Ixveren.SmartTuner.Coder
 
 		async Task<byte[]> HIDReadChunked()
 		{
-			byte[] result = null;
-
 			var hidBuffer = await HIDRead(ReadTimeout, true);
 			if(hidBuffer.Length < 2)
 				throw new UnexpectedCoderPacketException();
-
-			result = new byte[(int)hidBuffer[1]];
 
 			if(hidBuffer[0] != 0x01)
 				throw new UnexpectedCoderPacketException();
 
 			// hidBuffer[1] is the declared payload length. It is clamped to what actually arrived
 			// after the 2-byte header.
-			int bytesToRead = Math.Min(hidBuffer.Length - 2, (int)hidBuffer[1]);
-			result = new byte[bytesToRead];
+			int bytesToRead = Math.Min(hidBuffer.Length - 2, hidBuffer[1]);
+			var result = new byte[bytesToRead];
 			Array.Copy(hidBuffer, 2, result, 0, bytesToRead);
 
 			return result;
@@ -469,7 +465,7 @@ namespace Ixveren.SmartTuner.Coder
 			Array.Copy(data2, 0, result, 6 + data1.Length, data2.Length);
 
 			if(checksum)
-				result[6 + data1.Length + data2.Length] = Ixveren.Common.ByteUtil.Sum(result, 1, 1)[0];
+				result[6 + data1.Length + data2.Length] = ByteUtil.Sum(result, 1, 1)[0];
 
 			return result;
 		}

@@ -88,8 +88,7 @@ namespace Ixveren.SmartTuner.Optic {
                 PartNumber = await ReadPartNumber();
                 VendorName = await ReadVendorName();
                 TunableChannelGrid = await ReadChannelGrid();
-                System.Int32 channelIndex = await ReadTunableChannel();
-                TunableChannel = TunableChannelGrid.GetChannel(channelIndex);
+                TunableChannel = TunableChannelGrid.GetChannel(await ReadTunableChannel());
                 IsTunable = true;
             } catch (OpticNotTunableException e) {
                 log.InfoFormat("ReadOpticInfo: Optic is not tunable", e.Message);

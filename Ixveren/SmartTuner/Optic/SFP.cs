@@ -134,12 +134,10 @@ namespace Ixveren.SmartTuner.Optic
             await AccessTunableData();
 
             RegArray ra = await Read(DEVICE_A2, 168);
-            byte status = ra.ToByteArray()[0];
-            LastStatus = status;
+            LastStatus = ra.ToByteArray()[0];
 
             ra = await Read(DEVICE_A2, 172);
-            byte latchedStatus = ra.ToByteArray()[0];
-            LastLatchedStatus = latchedStatus;
+            LastLatchedStatus = ra.ToByteArray()[0];
 
             // Failure is tested first, so a latched bad-channel bit wins over new-channel and
             // tuning bits.

@@ -126,14 +126,12 @@ namespace Ixveren.SmartTuner.Optic
         protected override async Task<TuningState> GetTuningState()
         {
             RegArray ra = await Read(DEVICE_A0, 111);
-            byte status = ra.ToByteArray()[0];
-            LastStatus = status;
+            LastStatus = ra.ToByteArray()[0];
 
             // Reading register 85 may clear latched bits, so each call sees only events since the
             // previous read.
             ra = await Read(DEVICE_A0, 85);
-            byte latchedStatus = ra.ToByteArray()[0];
-            LastLatchedStatus = latchedStatus;
+            LastLatchedStatus = ra.ToByteArray()[0];
 
             if (ByteUtil.TestBit((int)BIT_LATCHED_STATUS.BAD_CHANNEL_REQUESTED, LastLatchedStatus))
             {
