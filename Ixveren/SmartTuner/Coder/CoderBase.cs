@@ -57,7 +57,7 @@ namespace Ixveren.SmartTuner.Coder
 
         protected abstract Task SetPowerAllOff();
 
-        public abstract Task SetTxEnabled(ISlot slot, bool disabled);
+        public abstract Task SetTxEnabled(ISlot slot, bool enabled);
 
         protected bool Configured { get; set; }
 

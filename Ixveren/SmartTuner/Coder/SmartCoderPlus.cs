@@ -173,13 +173,13 @@ namespace Ixveren.SmartTuner.Coder
 				int boardBytesPerReg = Math.Max(bytesPerReg, startAddr >= CFP_MIN_ADDR ? 2 : 1);
 				// 52 bytes of register data per page. With 2 bytes per register that is 26
 				// registers, and with 1 byte it is 52.
-				int regsPerPagedWrite = 52 / boardBytesPerReg;
+				int regsPerPage = 52 / boardBytesPerReg;
 				Exception pageError = null;
 
 				var result = await PagedRead(
 					startAddr,
 					regCount,
-					regsPerPagedWrite,
+					regsPerPage,
 					false,
 					boardBytesPerReg,
 					async (addr, chunk, buffer, bufferOffset) =>
@@ -323,12 +323,12 @@ namespace Ixveren.SmartTuner.Coder
 				Exception pageError = null;
 
 				int boardBytesPerReg = Math.Max(data.BytesPerRegister, startAddr >= CFP_MIN_ADDR ? 2 : 1);
-				int regsPerPagedWrite = 52 / boardBytesPerReg;
+				int regsPerPage = 52 / boardBytesPerReg;
 
 				await PagedWrite(
 					startAddr,
 					data,
-					regsPerPagedWrite * boardBytesPerReg,
+					regsPerPage * boardBytesPerReg,
 					false,
 					boardBytesPerReg,
 					async (addr, chunk) =>
