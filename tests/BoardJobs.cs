@@ -6,8 +6,8 @@ using Xunit;
 namespace Ixveren.Tests
 {
     /// <summary>
-    /// Jobs J2, J3 and J5 to J7 on one kind of board of the bench, through CoderController and
-    /// OpticController as MainController uses them. Each module a test plugs has a serial of its
+    /// The jobs on one kind of board of the bench (finding it, reading, tuning, TX and power off),
+    /// through CoderController and OpticController as MainController uses them. Each module a test plugs has a serial of its
     /// own, since the bench keeps a module's channel for the whole run.
     /// </summary>
     [Collection("Bench")]
@@ -78,13 +78,13 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J2_FoundAtStartAndWhenPluggedInOrPulledOut()
+        public async Task FoundAtStartAndWhenPluggedInOrPulledOut()
         {
             Assert.Contains(bench.FoundAtStart, c => c.CoderType == CoderType && c.SerialNumber == StartSerial);
 
             var attached = bench.NextCoderEvent(true, BoardSerial);
             var inserted = bench.NextOpticEvent(true, OpticForm.SFP);
-            bench.Plug(BoardLine + Sfp("J2"));
+            bench.Plug(BoardLine + Sfp("found"));
             Assert.Equal(CoderType, (await attached).Coder.CoderType);
             await inserted;
 
@@ -100,27 +100,27 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J3_ReadsTheInsertedSfpThenTheXfpThatReplacesIt()
+        public async Task ReadsTheInsertedSfpThenTheXfpThatReplacesIt()
         {
-            var sfpEvent = await Insert(OpticForm.SFP, Sfp("J3"));
+            var sfpEvent = await Insert(OpticForm.SFP, Sfp("read"));
             Assert.Single(sfpEvent.FilledSlots);
-            AssertModule(await Bench.ReadOptic(sfpEvent.Slot), "SFP", "J3", 1);
+            AssertModule(await Bench.ReadOptic(sfpEvent.Slot), "SFP", "read", 1);
 
             var removed = bench.NextOpticEvent(false, OpticForm.SFP);
-            var xfpEvent = await Insert(OpticForm.XFP, Xfp("J3"));
+            var xfpEvent = await Insert(OpticForm.XFP, Xfp("read"));
             Assert.DoesNotContain((await removed).FilledSlots, s => s.Form == OpticForm.SFP);
-            AssertModule(await Bench.ReadOptic(xfpEvent.Slot), "XFP", "J3", 1);
+            AssertModule(await Bench.ReadOptic(xfpEvent.Slot), "XFP", "read", 1);
         }
 
         [Fact]
-        public async Task J3_TwoModulesFillSeveralSlots()
+        public async Task TwoModulesFillSeveralSlots()
         {
-            var e = await Insert(OpticForm.XFP, Sfp("J3two") + Xfp("J3two"));
+            var e = await Insert(OpticForm.XFP, Sfp("two") + Xfp("two"));
             Assert.True(e.FilledSlots.Count > 1);
         }
 
         [Fact]
-        public async Task J3_ReadsTheModuleInTheSecondOfTwoBoards()
+        public async Task ReadsTheModuleInTheSecondOfTwoBoards()
         {
             var e = await Insert(OpticForm.SFP, SecondBoardLine + Sfp("second"));
             Assert.Equal(SecondBoardSerial, e.Slot.Coder.SerialNumber);
@@ -128,7 +128,7 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J3_AModulePulledBeforeItIsReadFailsAndLeavesTheBoardFree()
+        public async Task AModulePulledBeforeItIsReadFailsAndLeavesTheBoardFree()
         {
             var e = await Insert(OpticForm.SFP, Sfp("pulled"));
             var removed = bench.NextOpticEvent(false, OpticForm.SFP);
@@ -139,11 +139,11 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J5_TunedSfpAndXfpKeepTheChannelThroughAPowerCycle()
+        public async Task TunedSfpAndXfpKeepTheChannelThroughAPowerCycle()
         {
             foreach (var form in new[] { OpticForm.SFP, OpticForm.XFP })
             {
-                var e = await Insert(form, form == OpticForm.SFP ? Sfp("J5") : Xfp("J5"));
+                var e = await Insert(form, form == OpticForm.SFP ? Sfp("tuned") : Xfp("tuned"));
                 var optic = await Bench.ReadOptic(e.Slot);
                 await Bench.Tune(optic, e.Slot, optic.TunableChannelGrid.GetChannel(42));
                 Assert.Equal(42, optic.TunableChannel.InternalNumber);
@@ -153,9 +153,9 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J6_EnableTxSwitchesTheSlotsTxAndPowerOnAndOff()
+        public async Task EnableTxSwitchesTheSlotsTxAndPowerOnAndOff()
         {
-            await Insert(OpticForm.SFP, Sfp("J6"));
+            await Insert(OpticForm.SFP, Sfp("tx"));
             const int on = Bench.POWER | Bench.SFP_TX;
             CoderController.Instance.TxEnabled = true;
             await Bench.WaitUntil(() => (bench.Lines(UsbSerial) & on) == on, "TX and power on");
@@ -164,9 +164,9 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J7_AllPowerOffPowersTheBoardOff()
+        public async Task AllPowerOffPowersTheBoardOff()
         {
-            var e = await Insert(OpticForm.SFP, Sfp("J7"));
+            var e = await Insert(OpticForm.SFP, Sfp("off"));
             var optic = OpticController.Instance.CreateOptic(e.Slot.Form);
             await optic.Open(e.Slot);
             await optic.Close(leavePowered: true);
@@ -174,7 +174,7 @@ namespace Ixveren.Tests
 
             await CoderController.Instance.AllPowerOff();
             Assert.Equal(0, bench.Lines(UsbSerial) & Bench.POWER);
-            AssertModule(await Bench.ReadOptic(e.Slot), "SFP", "J7", 1);
+            AssertModule(await Bench.ReadOptic(e.Slot), "SFP", "off", 1);
         }
     }
 }

@@ -4,7 +4,7 @@ using Xunit;
 namespace Ixveren.Tests
 {
     /// <summary>
-    /// J4: the channels the Tuner page offers, as ITU name, wavelength and frequency.
+    /// The channels the Tuner page offers, as ITU name, wavelength and frequency.
     /// </summary>
     public class ChannelGridTests
     {

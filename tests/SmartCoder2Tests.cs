@@ -20,7 +20,7 @@ namespace Ixveren.Tests
         protected override string StartSerial => "S2-START";
 
         [Fact]
-        public async Task J3_ModulesWithoutAGridReadAsNotTunable()
+        public async Task ModulesWithoutAGridReadAsNotTunable()
         {
             foreach (var form in new[] { OpticForm.SFP, OpticForm.XFP })
             {
@@ -33,7 +33,7 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J3_DetectionSwitchedOffAndOnRaisesAnInsertionOnce()
+        public async Task DetectionSwitchedOffAndOnRaisesAnInsertionOnce()
         {
             var attached = bench.NextCoderEvent(true, BoardSerial);
             bench.Plug(BoardLine);
@@ -62,7 +62,7 @@ namespace Ixveren.Tests
         }
 
         [Fact]
-        public async Task J5_AChannelOutsideTheGridFailsAndLeavesTheChannel()
+        public async Task AChannelOutsideTheGridFailsAndLeavesTheChannel()
         {
             foreach (var form in new[] { OpticForm.SFP, OpticForm.XFP })
             {

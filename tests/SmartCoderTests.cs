@@ -22,7 +22,7 @@ namespace Ixveren.Tests
         protected override string SecondBoardSerial => StartSerial;
 
         [Fact]
-        public async Task J2_ABoardWithAnotherFtdiSerialIsNoCoder()
+        public async Task ABoardWithAnotherFtdiSerialIsNoCoder()
         {
             var attached = bench.NextCoderEvent(true, "S2-0002");
             bench.Plug("board SmartCoder OTHER0LL 99999\nboard SmartCoder2 S2-0002\n");
