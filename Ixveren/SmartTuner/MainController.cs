@@ -99,6 +99,11 @@ namespace Ixveren.SmartTuner
         /// <returns></returns>
         public async Task TuneOptic(Channel channel)
         {
+            // Reads that end during the tune store their own optic and slot in the fields, so the
+            // tune works on the ones that stand there when it starts, from its first Open to its
+            // Close.
+            var optic = this.optic;
+            var slot = this.slot;
             // Every failure, including the argument checks below, is reported through TuningFailed
             // instead of being thrown, so callers can await without a try.
             try
